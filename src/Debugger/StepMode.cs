@@ -1,0 +1,10 @@
+namespace Melmedex.ACT.Debugger
+{
+    public enum StepMode
+    {
+        StepInto,
+        StepOver,
+        StepOut,
+        Continue
+    }
+}

@@ -1,0 +1,10 @@
+namespace Melmedex.ACT.Debugger
+{
+    public enum TraceStatus
+    {
+        Call,
+        Line,
+        Return,
+        Exception
+    }
+}
