@@ -1,6 +1,6 @@
 namespace Melmedex.ACT.Debugger
 {
-    using IronPython.Runtime.Exceptions.PythonExceptions;
+    using static IronPython.Runtime.Exceptions.PythonExceptions;
     using System;
 
     /// <summary>

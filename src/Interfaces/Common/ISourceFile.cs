@@ -1,0 +1,7 @@
+namespace Melmedex.ACT.Interfaces.Common
+{
+    public interface ISourceFile
+    {
+        string FilePath { get; }
+    }
+}
