@@ -165,6 +165,24 @@ y = f()
         }
 
         [Fact]
+        public void OutputReachesTheDebuggerWhileAttached()
+        {
+            using (var run = new ScriptRun(Script))
+            {
+                var output = new List<string>();
+                run.Debugger.OutputStreamReceived += (sender, e) => output.Add(e.Value);
+                run.Start();
+                run.WaitEnd();
+                Assert.Equal("y is 3", string.Concat(output).Trim());
+
+                run.Debugger.Detach();
+                output.Clear();
+                run.Engine.ExecuteFile(run.File.FilePath, run.Engine.CreateScope());
+                Assert.Empty(output);
+            }
+        }
+
+        [Fact]
         public void ExceptionInDebuggableFileIsReportedOnceAndPauses()
         {
             const string script =

@@ -291,7 +291,7 @@ namespace Melmedex.ACT.Debugger
             this._traceManager = new TraceManager(this._scriptEngine, this.OnTracebackReceived);
             this.State = DebugState.Listening;
             this.Clean();
-            this._scriptEngine.Runtime.IO.SetOutput(this._defaultOutputStream, _pythonStreamWriter);
+            this._scriptEngine.Runtime.IO.SetOutput(new PythonOutputStream(_pythonStreamWriter), _pythonStreamWriter);
         }
 
         /// <summary>
