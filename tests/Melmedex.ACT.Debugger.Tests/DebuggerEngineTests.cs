@@ -48,6 +48,24 @@ print('y is', y)
         }
 
         [Fact]
+        public void DisabledBreakpointDoesNotPause()
+        {
+            using (var run = new ScriptRun(Script, 2))
+            {
+                var breakpoint = (Breakpoint)run.Debugger.BreakpointCollection.GetBreakpoint(run.File, 2);
+                breakpoint.IsEnabled = false;
+                run.Start();
+                run.WaitEnd();
+
+                breakpoint.IsEnabled = true;
+                run.Start();
+                Assert.Equal(2, run.WaitPaused().Line);
+                run.Debugger.Continue();
+                run.WaitEnd();
+            }
+        }
+
+        [Fact]
         public void AttachAndDetachChangeStateAndStatus()
         {
             using (var run = new ScriptRun(Script))

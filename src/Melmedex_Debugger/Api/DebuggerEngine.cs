@@ -513,7 +513,7 @@ namespace Melmedex.ACT.Debugger
                 // if the file is not listed as debuggeable.
                 return;
             }
-            if (this._breakpointCollection.GetBreakpoint(sourceFile, innerMostFrame.Line) != null)
+            if (this._breakpointCollection.GetBreakpoint(sourceFile, innerMostFrame.Line)?.IsEnabled == true)
             {
                 // Breakpoint reached
                 Break();
