@@ -69,8 +69,7 @@ namespace DebugScript
                 System.Console.WriteLine("[paused] " + frame.CodeName + " line " + frame.Line);
                 foreach (var local in debugger.Locals.Items.Where(l => !l.Name.StartsWith("__")))
                     System.Console.WriteLine("  " + local.Name + " = " + local.Result.FormattedValue);
-                foreach (var watch in debugger.Watches)
-                    System.Console.WriteLine("  watch " + watch.Name + " = " + watch.Result.FormattedValue);
+                PrintWatches(debugger);
                 while (Command(debugger, System.Console.ReadLine()))
                 {
                 }
@@ -79,6 +78,12 @@ namespace DebugScript
             debugger.Dispose();
             System.Console.WriteLine("[done]");
             return 0;
+        }
+
+        static void PrintWatches(DebuggerEngine debugger)
+        {
+            foreach (var watch in debugger.Watches)
+                System.Console.WriteLine("  watch " + watch.Name + " = " + watch.Result.FormattedValue);
         }
 
         /// <summary>
@@ -105,8 +110,7 @@ namespace DebugScript
                     return false;
                 case "w":
                     debugger.OperationExecutor.AddWatch(command.Substring(2)).Wait();
-                    foreach (var watch in debugger.Watches)
-                        System.Console.WriteLine("  watch " + watch.Name + " = " + watch.Result.FormattedValue);
+                    PrintWatches(debugger);
                     return true;
                 default:
                     System.Console.WriteLine("  " + debugger.Console.Execute(command).Result);
