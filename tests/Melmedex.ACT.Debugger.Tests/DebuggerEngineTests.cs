@@ -156,10 +156,13 @@ y = f()
                 Assert.StartsWith("Unable to set the next statement", message);
                 ScriptRun.WaitServed(run.Debugger);
                 Assert.Equal(4, run.Debugger.SelectedFrame.Line);
+                Assert.Contains("Paused", run.Debugger.MessageInfo);
 
+                run.Debugger.SetNextStatement(3);
+                Assert.Equal(3, run.WaitPaused().Line);
                 run.Debugger.Continue();
                 run.WaitEnd();
-                Assert.Equal(1, run.Scope.GetVariable<int>("y"));
+                Assert.Equal(2, run.Scope.GetVariable<int>("y"));
             }
         }
 

@@ -13,11 +13,14 @@ namespace Melmedex.ACT.Debugger.Tests
     def __init__(self):
         self.x = 3
 
+    def __repr__(self):
+        return 'Point(%d)' % self.x
+
     @property
     def bad(self):
         raise ValueError('no')
 
-def add(a, b):
+def add(a, b, f=abs):
     c = a + b
     return c
 
@@ -28,7 +31,7 @@ y = add(1, 2)
         [Fact]
         public void WatchesAreAddedReplacedRemovedAndReevaluated()
         {
-            using (var run = new ScriptRun(Script, 10, 11))
+            using (var run = new ScriptRun(Script, 13, 14))
             {
                 run.Start();
                 run.WaitPaused();
@@ -40,7 +43,14 @@ y = add(1, 2)
                 Assert.Equal("3", watches[0].Result.FormattedValue);
                 Assert.Equal("NameError: name 'zz' is not defined", watches[1].Result.FormattedValue);
 
-                operations.ReplaceWatch(watches[0], "a * 10").Wait();
+                var changes = 0;
+                watches.VariablesChanged += (sender, e) => changes++;
+                var replaced = watches[0];
+                operations.ReplaceWatch(replaced, "a * 10").Wait();
+                operations.ExecuteExpression(replaced, updateWatches: false, updateLocals: false).Wait();
+                Assert.Equal(1, changes);
+                operations.ExecuteExpression(watches[0], updateWatches: false, updateLocals: false).Wait();
+                Assert.Equal(2, changes);
                 operations.RemoveWatch(watches[1]);
                 Assert.Equal(new[] { "a * 10", "c" }, watches.Items.Select(w => w.Name));
                 Assert.Equal("10", watches[0].Result.FormattedValue);
@@ -56,7 +66,7 @@ y = add(1, 2)
         [Fact]
         public void ExpressionsAreEvaluatedAndVariablesChanged()
         {
-            using (var run = new ScriptRun(Script, 10))
+            using (var run = new ScriptRun(Script, 14))
             {
                 var messages = new System.Collections.Generic.List<string>();
                 run.Debugger.InformationReceived += (sender, e) => messages.Add(e.Message);
@@ -67,25 +77,30 @@ y = add(1, 2)
                 operations.ExecuteExpression(expression).Wait();
                 Assert.Equal("3", expression.Result.FormattedValue);
 
-                var local = run.Debugger.Locals.Items.Single(l => l.Name == "a");
+                var local = run.Debugger.Locals.Items.Single(l => l.Name == "c");
                 operations.ChangeObservedVariable(local, " ").Wait();
                 Assert.Equal("A value cannot be assigned to an undefined expression.", Assert.Single(messages));
                 operations.ChangeObservedVariable(local, "10").Wait();
-                Assert.Equal("10", run.Local("a"));
+                Assert.Equal("10", run.Local("c"));
 
                 run.Debugger.Continue();
                 run.WaitEnd();
-                Assert.Equal(12, run.Scope.GetVariable<int>("y"));
+                Assert.Equal(10, run.Scope.GetVariable<int>("y"));
             }
         }
 
         [Fact]
         public void PropertiesOfALocalAreExpanded()
         {
-            using (var run = new ScriptRun(Script, 14))
+            using (var run = new ScriptRun(Script, 3, 17))
             {
                 run.Start();
                 run.WaitPaused();
+                Assert.Equal("AttributeError: 'Point' object has no attribute 'x'", run.Local("self"));
+                run.Debugger.Continue();
+                run.WaitPaused();
+                // An evaluation that fails (nothing evaluated to expand) leaves the dispatcher serving the next one.
+                Assert.Throws<System.AggregateException>(() => run.Debugger.OperationExecutor.EvaluateProperties(new PythonExpression("p")).Wait());
                 var point = run.Debugger.Locals.Items.Single(l => l.Name == "p");
                 run.Debugger.OperationExecutor.EvaluateProperties(point).Wait();
 
@@ -102,7 +117,7 @@ y = add(1, 2)
         public void ConsoleRunsInThePausedFrameAndKeepsItsHistory()
         {
             var historyPath = Path.GetTempFileName();
-            using (var run = new ScriptRun(Script, 10))
+            using (var run = new ScriptRun(Script, 13))
             {
                 var debugger = new DebuggerEngine(run.Engine, run.Debugger.SourceFilesByProjectName, historyPath);
                 var console = debugger.Console;

@@ -43,7 +43,15 @@ namespace Melmedex.ACT.Debugger
                     if (task.Status == TaskStatus.Created)
                     {
                         task.RunSynchronously();
-                        task.Wait();
+                        try
+                        {
+                            task.Wait();
+                        }
+                        catch (AggregateException exception)
+                        {
+                            // The task holds its exception for the caller awaiting it; the queue goes on serving.
+                            Logger.Instance.WriteLine(new string('-', 4) + " The Task " + task.Id + " failed: " + exception.InnerException.Message);
+                        }
                         Logger.Instance.WriteLine(new string('<', 4) + " The Task " + task.Id 
                             + " has been executed and removed from the blocking collection.");
                     }

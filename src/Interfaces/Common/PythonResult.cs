@@ -16,7 +16,7 @@ namespace Melmedex.ACT.Interfaces.Common
         public object Value { get; private set; }
 
         /// <summary>
-        /// The Python repr of the value, or the Python error text when the value is an exception.
+        /// The Python repr of the value, or the Python error text when the value is an exception or its repr fails.
         /// </summary>
         public string FormattedValue { get; private set; }
 
@@ -29,7 +29,17 @@ namespace Melmedex.ACT.Interfaces.Common
         {
             var exception = value as Exception;
             if (exception == null)
-                return PythonOps.Repr(DefaultContext.Default, value);
+            {
+                try
+                {
+                    return PythonOps.Repr(DefaultContext.Default, value);
+                }
+                catch (Exception reprException)
+                {
+                    // A __repr__ that fails (an object not fully built yet) shows its error as the value.
+                    exception = reprException;
+                }
+            }
 
             string message, typeName;
             DefaultContext.DefaultPythonContext.GetExceptionMessage(exception, out message, out typeName);

@@ -609,8 +609,13 @@ namespace Melmedex.ACT.Debugger
                     InformationReceived(this, new InformationReceivedEventArgs(message));
                 }
                 this._requestedNextLine = null;
-                this._state = DebugState.Paused;
+                this.State = DebugState.Paused;
                 this._dispatcher.Run();
+
+                if (this._requestedNextLine != null)
+                {
+                    this.JumpToRequestedLine();
+                }
             }
         }
 

@@ -156,7 +156,7 @@ namespace Melmedex.ACT.Debugger
                 {
                     if (entry.Value is BuiltinFunction)
                     {
-                        return;
+                        continue;
                     }
                     if (entry.Value == null || !entry.Value.Equals(value))
                     {

@@ -97,7 +97,9 @@ namespace Melmedex.ACT.Debugger
             {
                 lock (_locker)
                 {
+                    _variables[index].PropertyChanged -= OnVariablePropertyChanged;
                     _variables[index] = value;
+                    value.PropertyChanged += OnVariablePropertyChanged;
                     OnVariablesChanged();
                 }
             }
