@@ -12,8 +12,7 @@ namespace Melmedex.ACT.Debugger
 
         public SourceFileBreakpointSet(ISourceFile sourceFile)
         {
-            var store = new BreakpointComparer();
-            _breakpoints = new SortedSet<IBreakpoint>(store);
+            _breakpoints = new SortedSet<IBreakpoint>(new BreakpointComparer());
             _sourceFile = sourceFile;
         }
 

@@ -15,8 +15,7 @@ namespace Melmedex.ACT.Debugger
         {
             _stackFrames = new Queue<StackFrame>();
             _engine = engine;
-            var aux = new StackFrame(frame, engine);
-            _stackFrames.Enqueue(aux);
+            _stackFrames.Enqueue(new StackFrame(frame, engine));
             PopulateCallStack(frame);
         }
 

@@ -21,7 +21,7 @@ namespace Melmedex.ACT.Debugger
                     else
                     {
                         var uri = new Uri(loggerLocation);
-                        _instance = uri.IsFile ? new FileLogger(uri.LocalPath) as Logger : new NullLogger();
+                        _instance = uri.IsFile ? new FileLogger(uri.LocalPath) : new NullLogger();
                     }
                 }
                 return _instance;

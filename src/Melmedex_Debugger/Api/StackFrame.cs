@@ -71,7 +71,7 @@ namespace Melmedex.ACT.Debugger
         /// <summary>
         /// Gets the line (1-based) where the execution has been paused.
         /// </summary>
-        public Int32 Line
+        public int Line
         {
             get => (int)this._frame.f_lineno;
             internal set => this._frame.f_lineno = value;
@@ -93,9 +93,9 @@ namespace Melmedex.ACT.Debugger
                 {
                     this._scope = new FrameScope(this._engine.CreateScope());
                     this._scope.SetGlobals(this._frame.f_globals);
-                    if (this._frame.f_locals != null && this._frame.f_locals is PythonDictionary)
+                    if (this._frame.f_locals is PythonDictionary locals)
                     {
-                        this._scope.SetLocals(this._frame.f_locals as PythonDictionary);
+                        this._scope.SetLocals(locals);
                     }
                 }
                 return _scope;
