@@ -17,24 +17,24 @@ namespace Melmedex.ACT.Debugger
 
         public void ToggleBreakPoint(IBreakpoint breakpoint)
         {
-            SourceFileBreakpointSet breakpointList;
+            SourceFileBreakpointSet breakpointSet;
             var file = breakpoint.SourceFile;
-            if (_breakPointsByFile.TryGetValue(file, out breakpointList))
-                breakpointList.Toggle(breakpoint);
+            if (_breakPointsByFile.TryGetValue(file, out breakpointSet))
+                breakpointSet.Toggle(breakpoint);
             else
             {
-                breakpointList = new SourceFileBreakpointSet(file);
-                breakpointList.Toggle(breakpoint);
-                _breakPointsByFile.Add(file, breakpointList);
+                breakpointSet = new SourceFileBreakpointSet(file);
+                breakpointSet.Toggle(breakpoint);
+                _breakPointsByFile.Add(file, breakpointSet);
             }
             OnBreakpointChanged();
         }
 
         public IBreakpoint GetBreakpoint(ISourceFile file, int row)
         {
-            SourceFileBreakpointSet breakpointList;
-            if (_breakPointsByFile.TryGetValue(file, out breakpointList))
-                return breakpointList.Find(row);
+            SourceFileBreakpointSet breakpointSet;
+            if (_breakPointsByFile.TryGetValue(file, out breakpointSet))
+                return breakpointSet.Find(row);
             return null;
         }
 
@@ -85,8 +85,8 @@ namespace Melmedex.ACT.Debugger
         public IList<IBreakpoint> All()
         {
             var result = new List<IBreakpoint>();
-            foreach(var pts in _breakPointsByFile.Values)
-                result.AddRange(pts.ToList());
+            foreach(var breakpointSet in _breakPointsByFile.Values)
+                result.AddRange(breakpointSet.ToList());
 
             return result;
         }
