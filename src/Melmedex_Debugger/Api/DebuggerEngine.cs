@@ -476,12 +476,12 @@ namespace Melmedex.ACT.Debugger
         {
             if (this._state == DebugState.Stopped)
             {
-                Logger.Instance.WriteLine("**" + " OnTraceBackReceived " + result + " for frame: " + new StackFrame(frame, this._scriptEngine));
+                Logger.Instance.WriteLine("** OnTraceBackReceived " + result + " for frame: " + new StackFrame(frame, this._scriptEngine));
                 return null;
             }
 
             this._lastExecutedFrames = new CallStack(frame, this._scriptEngine);
-            Logger.Instance.WriteLine("**" + " OnTraceBackReceived " + result + ". New current frame is:" + this._selectedFrame);
+            Logger.Instance.WriteLine("** OnTraceBackReceived " + result + ". New current frame is:" + this._selectedFrame);
             if (_state == DebugState.Paused)
             {
                 return this._tracebackDelegate;
